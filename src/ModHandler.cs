@@ -122,8 +122,9 @@ namespace Mod_Manager
             // GetFullPath resolves "." and ".." segments, so the check below compares real
             // locations rather than the raw text.
             String root = Path.GetFullPath(baseDir + "\\");
-            if (!root.EndsWith("\\"))
-                root += "\\";
+            // GetFullPath gives the platform's own separators (under Mono "/" for "\\").
+            if (!root.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                root += Path.DirectorySeparatorChar;
             // The full path of the target must begin with the folder's full path plus a separator,
             // so "..\" steps or a rooted name are rejected; comparing with the trailing separator
             // also stops a sibling folder like "core2" from matching "core".
