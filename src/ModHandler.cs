@@ -200,6 +200,8 @@ namespace Mod_Manager
             ZipOutputStream zip = new ZipOutputStream(fileWrite);
 
             List<String> files = scanFolder(srcDir);
+            // meta.xml goes first, as unpackMeta reads entry 0 as the meta.
+            files = files.OrderBy(file => file != "meta.xml").ToList();
 
             foreach (String file in files)
             {
@@ -305,7 +307,7 @@ namespace Mod_Manager
             ZipFile nmod = new ZipFile(File.OpenRead(filename));
             
             // Entry 0 is read as the meta, so the archive must hold its XML description as its
-            // first entry; packMod does not place meta.xml first, it only stores it uncompressed.
+            // first entry; packMod places meta.xml first and stores it uncompressed.
             xml.Load(nmod.GetInputStream(0));
 
             // Makes Close release the file handle opened above.
