@@ -199,39 +199,44 @@ namespace Mod_Manager
             FileStream fileWrite = File.Create(Directory.GetParent(srcDir) + "\\" + mod.Name + ".nmod");
             ZipOutputStream zip = new ZipOutputStream(fileWrite);
 
-            List<String> files = scanFolder(srcDir);
-            // meta.xml goes first, as unpackMeta reads entry 0 as the meta.
-            files = files.OrderBy(file => file != "meta.xml").ToList();
-
-            foreach (String file in files)
+            try
             {
-                String currentPath = srcDir + "\\" + file;
+                List<String> files = scanFolder(srcDir);
+                // meta.xml goes first, as unpackMeta reads entry 0 as the meta.
+                files = files.OrderBy(file => file != "meta.xml").ToList();
 
-                FileInfo info = new FileInfo(currentPath);
+                foreach (String file in files)
+                {
+                    String currentPath = srcDir + "\\" + file;
 
-                ZipEntry entry = new ZipEntry(file);
+                    FileInfo info = new FileInfo(currentPath);
 
-                // Only a meta.xml at the top of the folder matches; one in a subfolder carries a
-                // prefix and is compressed.
-                if (file == "meta.xml")
-                    zip.SetLevel(0);    //store the meta uncompressed for quick access.
-                else
-                    zip.SetLevel(3);    //compress normal files.
+                    ZipEntry entry = new ZipEntry(file);
 
-                entry.DateTime = info.LastWriteTime;
-                zip.PutNextEntry(entry);
+                    // Only a meta.xml at the top of the folder matches; one in a subfolder carries a
+                    // prefix and is compressed.
+                    if (file == "meta.xml")
+                        zip.SetLevel(0);    //store the meta uncompressed for quick access.
+                    else
+                        zip.SetLevel(3);    //compress normal files.
 
-                byte[] buffer = new byte[4096];
+                    entry.DateTime = info.LastWriteTime;
+                    zip.PutNextEntry(entry);
 
-                using (FileStream s = File.OpenRead(currentPath))
-                    StreamUtils.Copy(s, zip, buffer);
+                    byte[] buffer = new byte[4096];
 
-                zip.CloseEntry();
+                    using (FileStream s = File.OpenRead(currentPath))
+                        StreamUtils.Copy(s, zip, buffer);
+
+                    zip.CloseEntry();
+                }
             }
-
-            // Closing the zip then also closes the file stream underneath.
-            zip.IsStreamOwner = true;
-            zip.Close();
+            finally
+            {
+                // Closing the zip then also closes the file stream underneath.
+                zip.IsStreamOwner = true;
+                zip.Close();
+            }
         }
 
         public static void printSummary(Mod mod)
@@ -305,14 +310,18 @@ namespace Mod_Manager
             // As in loadMod, no external resources are resolved while parsing the meta.
             xml.XmlResolver = null;
             ZipFile nmod = new ZipFile(File.OpenRead(filename));
-            
-            // Entry 0 is read as the meta, so the archive must hold its XML description as its
-            // first entry; packMod places meta.xml first and stores it uncompressed.
-            xml.Load(nmod.GetInputStream(0));
-
-            // Makes Close release the file handle opened above.
-            nmod.IsStreamOwner = true;
-            nmod.Close();
+            try
+            {
+                // Entry 0 is read as the meta, so the archive must hold its XML description as its
+                // first entry; packMod places meta.xml first and stores it uncompressed.
+                xml.Load(nmod.GetInputStream(0));
+            }
+            finally
+            {
+                // Makes Close release the file handle opened above, also when Load throws.
+                nmod.IsStreamOwner = true;
+                nmod.Close();
+            }
 
             return xml;
         }
