@@ -73,15 +73,15 @@ namespace Mod_Manager
             if (xmloptions != null)
             {
                 List<ModOption> options = new List<ModOption>();
-                XmlNodeList xmloption = xmloptions.SelectNodes("./option");
-                foreach (XmlNode xmloopt in xmloption)
+                XmlNodeList xmlopts = xmloptions.SelectNodes("./option");
+                foreach (XmlNode xmlopt in xmlopts)
                 {
                     ModOption opt = new ModOption();
-                    opt.Name = xmloopt.Attributes["name"].InnerText;
-                    opt.Folder = xmloopt.Attributes["folder"].InnerText;
+                    opt.Name = xmlopt.Attributes["name"].InnerText;
+                    opt.Folder = xmlopt.Attributes["folder"].InnerText;
                     opt.SubOptions = new List<ModSubOption>();
-                    XmlNodeList xmlModSubOption = xmloopt.SelectNodes("./suboption");
-                    foreach (XmlNode xmlsubopt in xmlModSubOption)
+                    XmlNodeList xmlsubopts = xmlopt.SelectNodes("./suboption");
+                    foreach (XmlNode xmlsubopt in xmlsubopts)
                     {
                         ModSubOption subopt = new ModSubOption();
                         subopt.Name = xmlsubopt.Attributes["name"].InnerText;
